@@ -314,43 +314,36 @@ namespace SqlServerStandIn
                 parametros.Add(p);
             }
 
-            if (nome == null)
-            {
-                // sp_executesql: @stmt, @params (the declarations), then the values.
-                this.DefinirVariaveis(parametros.GetRange(2, parametros.Count - 2));
-                this.ExecutarTexto((string)parametros[0].Valor, w, TokenDoneInProc);
-            }
-            else
-            {
-                this.DefinirVariaveis(parametros);
-                List<string> nomes = parametros.ConvertAll(p => p.Nome);
-                this.ExecutarTexto("CALL " + nome + "(" + string.Join(", ", nomes) + ")", w, TokenDoneInProc);
+            // sp_executesql: @stmt, @params (the declarations), then the values.
+            List<ParametroRpc> variaveis = nome == null ? parametros.GetRange(2, parametros.Count - 2) : parametros;
+            this.DefinirVariaveis(variaveis);
+            string texto = nome == null ? (string)parametros[0].Valor : "CALL " + nome + "(" + string.Join(", ", variaveis.ConvertAll(p => p.Nome)) + ")";
+            this.ExecutarTexto(texto, w, TokenDoneInProc);
 
-                List<ParametroRpc> saidas = parametros.FindAll(p => p.Saida);
-                if (saidas.Count > 0)
+            List<ParametroRpc> saidas = variaveis.FindAll(p => p.Saida);
+            if (saidas.Count > 0)
+            {
+                MySqlCommand cmd = new MySqlCommand("SELECT " + string.Join(", ", saidas.ConvertAll(p => p.Nome)), this._Db);
+                using (MySqlDataReader dr = cmd.ExecuteReader())
                 {
-                    MySqlCommand cmd = new MySqlCommand("SELECT " + string.Join(", ", saidas.ConvertAll(p => p.Nome)), this._Db);
-                    using (MySqlDataReader dr = cmd.ExecuteReader())
-                    {
-                        dr.Read();
-                        for (int i = 0; i < saidas.Count; i++)
-                            saidas[i].Valor = dr.GetValue(i);
-                    }
+                    dr.Read();
+                    for (int i = 0; i < saidas.Count; i++)
+                        saidas[i].Valor = dr.GetValue(i);
                 }
-                w.Write((byte)0x79);
+            }
+            w.Write((byte)0x79);
+            w.Write(0);
+            foreach (ParametroRpc p in saidas)
+            {
+                // RETURNVALUE (2.2.7.19), with the type the client sent.
+                w.Write((byte)0xAC);
+                w.Write((ushort)parametros.IndexOf(p));
+                w.Write(this.BVarChar(p.Nome));
+                w.Write((byte)0x01);
                 w.Write(0);
-                foreach (ParametroRpc p in saidas)
-                {
-                    // RETURNVALUE (2.2.7.19), with the type the client sent.
-                    w.Write((byte)0xAC);
-                    w.Write((ushort)parametros.IndexOf(p));
-                    w.Write(this.BVarChar(p.Nome));
-                    w.Write((byte)0x01);
-                    w.Write(0);
-                    w.Write((ushort)0x0001);
-                    this.EscreverTipo(w, p.Tipo);
-                    this.EscreverValor(w, p.Tipo, p.Valor);
-                }
+                w.Write((ushort)0x0001);
+                this.EscreverTipo(w, p.Tipo);
+                this.EscreverValor(w, p.Tipo, p.Valor);
             }
             this.EscreverDone(w, TokenDoneProc, 0, 0, 0);
         }
