@@ -27,17 +27,21 @@ namespace Exemplo
             info.Usuario = args[4];
             info.Senha = args[5];
 
-            Conexao con = new Conexao(info);
+            Conexao con;
+            try
+            {
+                con = new Conexao(info);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Sem conexão com " + info.Servidor + ": " + ex.Message);
+                return 1;
+            }
             Ambiente ambiente = Ambiente.ObterInstancia();
             ambiente.Con = con;
             ambiente.Cliente = 1;
             ambiente.LoginUsuario = info.Usuario;
             ambiente.Terminal = Environment.MachineName;
-            if (!con.Conectado())
-            {
-                Console.WriteLine("Sem conexão com " + info.Servidor);
-                return 1;
-            }
 
             con.ExecutarQuery("DROP TABLE IF EXISTS exemplo_cliente");
             con.ExecutarQuery("CREATE TABLE exemplo_cliente (id INT AUTO_INCREMENT PRIMARY KEY, nome VARCHAR(50), saldo DECIMAL(10,2))");

@@ -52,8 +52,8 @@ namespace dllConexao
         #region Conexão
 
         /// <summary>
-        /// Connects immediately. If the connection fails, the object is still built and holds a
-        /// connection that is not open.
+        /// Connects immediately. If the connection fails, the provider's exception reaches the
+        /// caller.
         /// </summary>
         public Conexao(InfoConexao pInfoConexao)
         {
@@ -125,12 +125,11 @@ namespace dllConexao
                         "Pooling=false;";
                 }
 
-                // Open failures are swallowed. The caller only learns of them later, when a
-                // command fails or Conectado returns false.
                 this._Db.Open();
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -208,8 +207,7 @@ namespace dllConexao
 
         #region Parameter
         /// <summary>
-        /// A null pValor gives a parameter whose Value is null. ADO.NET expects DBNull.Value to
-        /// send SQL NULL.
+        /// A null pValor is sent as SQL NULL (DBNull.Value).
         /// </summary>
         public IDataParameter CriarObjetoParametro(string pNome, string pValor)
         {
@@ -220,7 +218,7 @@ namespace dllConexao
             else
                 Param = new MySqlParameter(pNome, MySqlDbType.VarChar);
 
-            Param.Value = pValor;
+            Param.Value = (object)pValor ?? DBNull.Value;
 
             return Param;
         }
@@ -240,17 +238,16 @@ namespace dllConexao
         }
 
         /// <summary>
-        /// The long value is bound as a 32-bit Int. Values outside the Int32 range fail when the
-        /// command runs.
+        /// The long value is bound as a 64-bit BigInt.
         /// </summary>
         public IDataParameter CriarObjetoParametro(string pNome, long pValor)
         {
             IDataParameter Param;
 
             if (this._InfoConexao.TipoBD == Enu_BancoDeDados.BD_SQLServer)
-                Param = new SqlParameter(pNome, SqlDbType.Int);
+                Param = new SqlParameter(pNome, SqlDbType.BigInt);
             else
-                Param = new MySqlParameter(pNome, MySqlDbType.Int32);
+                Param = new MySqlParameter(pNome, MySqlDbType.Int64);
 
             Param.Value = pValor;
 
@@ -262,9 +259,9 @@ namespace dllConexao
             IDataParameter Param;
 
             if (this._InfoConexao.TipoBD == Enu_BancoDeDados.BD_SQLServer)
-                Param = new SqlParameter(pNome, SqlDbType.Int);
+                Param = new SqlParameter(pNome, SqlDbType.BigInt);
             else
-                Param = new MySqlParameter(pNome, MySqlDbType.Int32);
+                Param = new MySqlParameter(pNome, MySqlDbType.Int64);
 
             Param.Value = pValor;
             Param.Direction = pDirecao;
@@ -281,7 +278,7 @@ namespace dllConexao
             else
                 Param = new MySqlParameter(pNome, MySqlDbType.VarChar);
 
-            Param.Value = pValor;
+            Param.Value = (object)pValor ?? DBNull.Value;
             Param.Direction = pDirecao;
 
             return Param;
@@ -450,9 +447,7 @@ namespace dllConexao
 
                     try
                     {
-                        // The retry uses CriarObjetoCommand, not CriarObjetoCommand_AtivaBase, so
-                        // the second attempt runs with the 12000-second timeout instead of 1200.
-                        IDbCommand cmdnovo = this.CriarObjetoCommand();
+                        IDbCommand cmdnovo = this.CriarObjetoCommand_AtivaBase();
                         cmdnovo.CommandText = pSQL;
                         cmdnovo.ExecuteNonQuery();
                         return "";
@@ -481,8 +476,7 @@ namespace dllConexao
         public string ExecutarQuery_AtivaBD(string pSQL)
         {
             IDbCommand cmd = this.CriarObjetoCommand();
-            // A 5-second timeout applies to the first attempt only. The retry below builds a new
-            // command that keeps the default 12000 seconds.
+            // A 5-second timeout, on the first attempt and on the retry below.
             cmd.CommandTimeout = 5;
             cmd.CommandText = pSQL;
             
@@ -524,6 +518,7 @@ namespace dllConexao
                     try
                     {
                         IDbCommand cmdnovo = this.CriarObjetoCommand();
+                        cmdnovo.CommandTimeout = 5;
                         cmdnovo.CommandText = pSQL;
                         cmdnovo.ExecuteNonQuery();
 
@@ -634,13 +629,14 @@ namespace dllConexao
                         CriarArquivoLog(re.Message.ToString(), pSQL);
                     }
                     catch { }
+                    throw;
                 }
             }
 
             try
             {
-                // If Fill failed and was only logged, ds has no tables. Tables[0] then throws, the
-                // error is logged a second time, and pDT keeps whatever the caller passed in.
+                // A statement without a result set leaves ds with no tables. Tables[0] then throws,
+                // the error is logged, and pDT keeps whatever the caller passed in.
                 pDT = ds.Tables[0];
             }
             catch (Exception ex)
@@ -709,6 +705,7 @@ namespace dllConexao
                         CriarArquivoLog(re.Message.ToString(), pSQL);
                     }
                     catch { }
+                    throw;
                 }
             }
             try

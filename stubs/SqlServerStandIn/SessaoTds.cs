@@ -308,10 +308,15 @@ namespace SqlServerStandIn
             {
                 ParametroRpc p = new ParametroRpc();
                 p.Nome = Encoding.Unicode.GetString(r.ReadBytes(r.ReadByte() * 2));
-                p.Saida = (r.ReadByte() & 0x01) != 0;
+                byte estado = r.ReadByte();
+                p.Saida = (estado & 0x01) != 0;
                 p.Tipo = this.LerTipo(r);
                 p.Valor = this.LerValor(r, p.Tipo);
                 parametros.Add(p);
+                // fDefaultValue: the procedure's default is asked for. MariaDB parameters have none,
+                // so this is SQL Server's answer for a parameter without a default.
+                if ((estado & 0x02) != 0)
+                    throw new InvalidOperationException("Procedure or function '" + (nome ?? "sp_executesql") + "' expects parameter '" + p.Nome + "', which was not supplied.");
             }
 
             // sp_executesql: @stmt, @params (the declarations), then the values.

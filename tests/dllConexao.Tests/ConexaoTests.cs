@@ -83,7 +83,7 @@ namespace dllConexao.Tests
 
             InfoConexao info = this._Banco.CriarInfo(pTipoBD);
             info.Senha = "senha_errada";
-            Assert.False(new Conexao(info).Conectado());
+            Assert.ThrowsAny<Exception>(() => new Conexao(info));
         }
 
         [Theory]
@@ -98,6 +98,9 @@ namespace dllConexao.Tests
             Assert.Equal("", con.ExecutarQuery_AtivaBase("INSERT INTO t_execucao () VALUES ()"));
             Assert.Equal("", con.ExecutarQuery_AtivaBD("INSERT INTO t_execucao () VALUES ()"));
             Assert.Equal(3, this.Contar(con, "t_execucao"));
+
+            // The quick check keeps its 5 seconds when it is retried.
+            Assert.NotEqual("", con.ExecutarQuery_AtivaBD("SELECT SLEEP(6)"));
         }
 
         [Theory]
@@ -125,6 +128,9 @@ namespace dllConexao.Tests
             con.ExecutarQuery("SELECT id FROM t_leitura WHERE id IS NULL", ref semLinha);
             Assert.Same(linha, semLinha);
 
+            Assert.ThrowsAny<Exception>(() => con.ExecutarQuery("SELECT id FROM t_inexistente", ref dt));
+            Assert.ThrowsAny<Exception>(() => con.ExecutarQuery("SELECT id FROM t_inexistente", ref linha));
+
             IDataReader dr = null;
             con.ExecutarQuery("SELECT id FROM t_leitura ORDER BY id", ref dr);
             List<int> ids = new List<int>();
@@ -144,12 +150,14 @@ namespace dllConexao.Tests
 
             long id1 = this.InserirProduto(con, "caneta", 2.50m, 10, true);
             long id2 = this.InserirProduto(con, "caderno", 17.90m, 3, false);
-            Assert.Equal(new long[] { 1, 2 }, new[] { id1, id2 });
+            long id3 = this.InserirProduto(con, null, 1m, 1, true);
+            Assert.Equal(new long[] { 1, 2, 3 }, new[] { id1, id2, id3 });
 
             DataTable dt = null;
             con.ExecutarQuery("SELECT nome, preco, estoque, ativo FROM t_produto ORDER BY id", ref dt);
             Assert.Equal(new object[] { "caneta", 2.50m, 10, true }, dt.Rows[0].ItemArray);
             Assert.Equal(new object[] { "caderno", 17.90m, 3, false }, dt.Rows[1].ItemArray);
+            Assert.Equal(DBNull.Value, dt.Rows[2]["nome"]);
         }
 
         [Theory]
