@@ -336,9 +336,7 @@ namespace dllConexao
             {
                 // Retry is chosen by comparing exception message text exactly, so both the English
                 // and Portuguese wordings are listed. A driver or runtime language that phrases a
-                // message differently falls through to the log branch instead of retrying. The
-                // last comparison trims with an empty char array, which strips whitespace, but the
-                // literal has none, so it equals the plain entry above it.
+                // message differently falls through to the log branch instead of retrying.
                 if (re.Message == "Timeout expired.  The timeout period elapsed prior to completion of the operation or the server is not responding." ||
                        re.Message == "Unable to connect to any of the specified MySQL hosts." ||
                        re.Message == "Referência de objeto não definida para uma instância de um objeto." ||
@@ -361,7 +359,7 @@ namespace dllConexao
                     re.Message == "Cannot find table 0." || re.Message == "Uma tentativa de conexão falhou porque o componente conectado não respondeu corretamente após um período de tempo ou a conexão estabelecida falhou porque o host conectado não respondeu" ||
                     re.Message == "Possível condição de concorrência de E / S detectada durante cópia da memória.O pacote de E/ S não é thread - safe por padrão. Em aplicativos multithread, um fluxo deve ser acessado de uma forma thread - safe, como um wrapper thread-safe retornado pelos métodos sincronizados de TextReader ou TextWriter. Isso também se aplica a classes como StreamWriter e StreamReader." ||
                     re.Message == "Uma tentativa de conexão falhou porque o componente conectado não respondeu corretamente após um período de tempo ou a conexão estabelecida falhou porque o host conectado não respondeu" ||
-                    re.Message == "Fatal error encountered during command execution." || re.Message == "Reading from the stream has failed." || re.Message == "Uma tentativa de conexão falhou porque o componente conectado não respondeu corretamente após um período de tempo ou a conexão estabelecida falhou porque o host conectado não respondeu" || re.Message == "Não é possível encontrar a tabela 0.".TrimEnd(new char[0]).TrimStart(new char[0]))
+                    re.Message == "Fatal error encountered during command execution." || re.Message == "Reading from the stream has failed." || re.Message == "Uma tentativa de conexão falhou porque o componente conectado não respondeu corretamente após um período de tempo ou a conexão estabelecida falhou porque o host conectado não respondeu" || re.Message == "Não é possível encontrar a tabela 0.")
                 {
                     // Reconnects the connection held by Ambiente's instance, not this object's
                     // _Db. The retry below still builds its command from this._Db, so it only sees
@@ -391,7 +389,7 @@ namespace dllConexao
                     {
                         // A non-retryable error is logged and the caller gets the fixed text
                         // "Erro". Callers can tell success only by an empty return string.
-                        CriarArquivoLog(re.Message.ToString(), pSQL);
+                        CriarArquivoLog(re.Message, pSQL);
                         return "Erro";
                     }
                     catch (Exception ex)
@@ -440,7 +438,7 @@ namespace dllConexao
                     re.Message == "Uma tentativa de conexão falhou porque o componente conectado não respondeu corretamente após um período de tempo ou a conexão estabelecida falhou porque o host conectado não respondeu" ||
                     re.Message == "Fatal error encountered during command execution." || re.Message == "Reading from the stream has failed." ||
                     re.Message == "Uma tentativa de conexão falhou porque o componente conectado não respondeu corretamente após um período de tempo ou a conexão estabelecida falhou porque o host conectado não respondeu" || 
-                    re.Message == "Não é possível encontrar a tabela 0.".TrimEnd(new char[0]).TrimStart(new char[0]))
+                    re.Message == "Não é possível encontrar a tabela 0.")
                 {
                     Ambiente.ObterInstancia().Con.Desconectar();
                     Ambiente.ObterInstancia().Con.Conectar();
@@ -461,7 +459,7 @@ namespace dllConexao
                 {
                     try
                     {
-                        CriarArquivoLog(re.Message.ToString(), pSQL);
+                        CriarArquivoLog(re.Message, pSQL);
                         return "Erro";
                     }
                     catch (Exception ex)
@@ -510,7 +508,7 @@ namespace dllConexao
                     re.Message == "Uma tentativa de conexão falhou porque o componente conectado não respondeu corretamente após um período de tempo ou a conexão estabelecida falhou porque o host conectado não respondeu" ||
                     re.Message == "Possível condição de concorrência de E / S detectada durante cópia da memória.O pacote de E/ S não é thread - safe por padrão. Em aplicativos multithread, um fluxo deve ser acessado de uma forma thread - safe, como um wrapper thread-safe retornado pelos métodos sincronizados de TextReader ou TextWriter. Isso também se aplica a classes como StreamWriter e StreamReader." ||
                     re.Message == "Uma tentativa de conexão falhou porque o componente conectado não respondeu corretamente após um período de tempo ou a conexão estabelecida falhou porque o host conectado não respondeu" ||
-                    re.Message == "Fatal error encountered during command execution." || re.Message == "Reading from the stream has failed." || re.Message == "Uma tentativa de conexão falhou porque o componente conectado não respondeu corretamente após um período de tempo ou a conexão estabelecida falhou porque o host conectado não respondeu" || re.Message == "Não é possível encontrar a tabela 0.".TrimEnd(new char[0]).TrimStart(new char[0]))
+                    re.Message == "Fatal error encountered during command execution." || re.Message == "Reading from the stream has failed." || re.Message == "Uma tentativa de conexão falhou porque o componente conectado não respondeu corretamente após um período de tempo ou a conexão estabelecida falhou porque o host conectado não respondeu" || re.Message == "Não é possível encontrar a tabela 0.")
                 {
                     Ambiente.ObterInstancia().Con.Desconectar();
                     Ambiente.ObterInstancia().Con.Conectar();
@@ -533,7 +531,7 @@ namespace dllConexao
                 {
                     try
                     {
-                        CriarArquivoLog(re.Message.ToString(), pSQL);
+                        CriarArquivoLog(re.Message, pSQL);
                         return "Erro";
                     }
                     catch (Exception ex)
@@ -609,7 +607,7 @@ namespace dllConexao
                     re.Message == "Não é possível gravar dados na conexão de transporte: Foi forçado o cancelamento de uma conexão existente pelo host remoto."||
                     re.Message == "Uma tentativa de conexão falhou porque o componente conectado não respondeu corretamente após um período de tempo ou a conexão estabelecida falhou porque o host conectado não respondeu" ||
                  re.Message == "Cannot find table 0." || re.Message == "Uma tentativa de conexão falhou porque o componente conectado não respondeu corretamente após um período de tempo ou a conexão estabelecida falhou porque o host conectado não respondeu" ||
-                    re.Message == "Fatal error encountered during command execution." ||re.Message == "Possível condição de concorrência de E / S detectada durante cópia da memória.O pacote de E/ S não é thread - safe por padrão. Em aplicativos multithread, um fluxo deve ser acessado de uma forma thread - safe, como um wrapper thread-safe retornado pelos métodos sincronizados de TextReader ou TextWriter. Isso também se aplica a classes como StreamWriter e StreamReader." || re.Message == "Reading from the stream has failed."|| re.Message == "Uma tentativa de conexão falhou porque o componente conectado não respondeu corretamente após um período de tempo ou a conexão estabelecida falhou porque o host conectado não respondeu" || re.Message == "Não é possível encontrar a tabela 0.".TrimEnd(new char[0]).TrimStart(new char[0]))
+                    re.Message == "Fatal error encountered during command execution." ||re.Message == "Possível condição de concorrência de E / S detectada durante cópia da memória.O pacote de E/ S não é thread - safe por padrão. Em aplicativos multithread, um fluxo deve ser acessado de uma forma thread - safe, como um wrapper thread-safe retornado pelos métodos sincronizados de TextReader ou TextWriter. Isso também se aplica a classes como StreamWriter e StreamReader." || re.Message == "Reading from the stream has failed."|| re.Message == "Uma tentativa de conexão falhou porque o componente conectado não respondeu corretamente após um período de tempo ou a conexão estabelecida falhou porque o host conectado não respondeu" || re.Message == "Não é possível encontrar a tabela 0.")
                 {
                     try
                     {
@@ -626,7 +624,7 @@ namespace dllConexao
                 {
                     try
                     {
-                        CriarArquivoLog(re.Message.ToString(), pSQL);
+                        CriarArquivoLog(re.Message, pSQL);
                     }
                     catch { }
                     throw;
@@ -643,7 +641,7 @@ namespace dllConexao
             {
                 try
                 {
-                    CriarArquivoLog(ex.Message.ToString(), pSQL);
+                    CriarArquivoLog(ex.Message, pSQL);
                 }
                 catch { }
             }
@@ -690,7 +688,7 @@ namespace dllConexao
                     re.Message == "Deadlock found when trying to get lock; try restarting transaction" ||
                     re.Message == "Cannot find table 0." ||
                     re.Message == "Fatal error encountered during command execution." || re.Message == "Possível condição de concorrência de E / S detectada durante cópia da memória.O pacote de E/ S não é thread - safe por padrão. Em aplicativos multithread, um fluxo deve ser acessado de uma forma thread - safe, como um wrapper thread-safe retornado pelos métodos sincronizados de TextReader ou TextWriter. Isso também se aplica a classes como StreamWriter e StreamReader." || re.Message == "Reading from the stream has failed." ||
-                    re.Message == "Uma tentativa de conexão falhou porque o componente conectado não respondeu corretamente após um período de tempo ou a conexão estabelecida falhou porque o host conectado não respondeu" || re.Message == "Não é possível encontrar a tabela 0.".TrimEnd(new char[0]).TrimStart(new char[0]))
+                    re.Message == "Uma tentativa de conexão falhou porque o componente conectado não respondeu corretamente após um período de tempo ou a conexão estabelecida falhou porque o host conectado não respondeu" || re.Message == "Não é possível encontrar a tabela 0.")
                 {
                     Ambiente.ObterInstancia().Con.Desconectar();
                     Ambiente.ObterInstancia().Con.Conectar();
@@ -702,7 +700,7 @@ namespace dllConexao
                 {
                     try
                     {
-                        CriarArquivoLog(re.Message.ToString(), pSQL);
+                        CriarArquivoLog(re.Message, pSQL);
                     }
                     catch { }
                     throw;
