@@ -308,14 +308,14 @@ namespace dllConexao
         /// </summary>
         public IDbDataAdapter CriarObjetoDataAdapter()
         {
-            IDbDataAdapter DB;
+            IDbDataAdapter ada;
 
             if (this._InfoConexao.TipoBD == Enu_BancoDeDados.BD_SQLServer)
-                DB = new SqlDataAdapter();
+                ada = new SqlDataAdapter();
             else
-                DB = new MySqlDataAdapter();
+                ada = new MySqlDataAdapter();
 
-            return DB;
+            return ada;
         }
 
         #endregion
@@ -733,9 +733,9 @@ namespace dllConexao
                 // size. If the file does not exist, ReadAllText throws, the catch swallows it, and
                 // nothing is written. The file must already exist for logging to work. Each entry
                 // reads: user | terminal | time | message | SQL, preceded by a blank line.
-                String S = System.IO.File.ReadAllText(@"C:\Torvelia\log_" + Ambiente.ObterInstancia().Cliente.ToString() + ".txt");
+                String conteudo = System.IO.File.ReadAllText(@"C:\Torvelia\log_" + Ambiente.ObterInstancia().Cliente.ToString() + ".txt");
                 System.IO.File.WriteAllText(@"C:\Torvelia\log_" + Ambiente.ObterInstancia().Cliente.ToString() + ".txt", 
-                    S + System.Environment.NewLine + System.Environment.NewLine +
+                    conteudo + System.Environment.NewLine + System.Environment.NewLine +
                     Ambiente.ObterInstancia().LoginUsuario + " | " + 
                     Ambiente.ObterInstancia().Terminal + " | " + 
                     System.DateTime.Now + " | " + 
