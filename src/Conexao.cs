@@ -92,45 +92,38 @@ namespace dllConexao
 
         private void Conectar()
         {
-            try
-            {
-                // Returns early when already open. When called after Desconectar, a new connection
-                // object replaces _Db, so any transaction held in _Trans no longer belongs to the
-                // current connection.
-                if (this.Conectado()) return;
+            // Returns early when already open. When called after Desconectar, a new connection
+            // object replaces _Db, so any transaction held in _Trans no longer belongs to the
+            // current connection.
+            if (this.Conectado()) return;
 
-                if (this._InfoConexao.TipoBD == Enu_BancoDeDados.BD_SQLServer)
-                {
-                    this._Db = new SqlConnection();
-                    // Values are concatenated without escaping. A ';' inside a password or server
-                    // name would split into extra connection-string keys.
-                    this._Db.ConnectionString =
-                        "MultipleActiveResultSets=True;" +
-                        "Persist Security Info=False;" +
-                        "Integrated Security=False;" +
-                        "Data Source=" + this._InfoConexao.Servidor + ";" +
-                        "Initial Catalog=" + this._InfoConexao.BD + ";" +
-                        "User ID=" + this._InfoConexao.Usuario + ";" +
-                        "Password=" + this._InfoConexao.Senha;
-                }
-                else
-                {
-                    this._Db = new MySqlConnection();
-                    this._Db.ConnectionString =
-                        "Database=" + this._InfoConexao.BD + ";" +
-                        "Server=" + this._InfoConexao.Servidor + ";" +
-                        "User ID=" + this._InfoConexao.Usuario + ";" +
-                        "Port=" + this._InfoConexao.Port + ";" +
-                        "Pwd=" + this._InfoConexao.Senha + ";" +
-                        "Pooling=false;";
-                }
-
-                this._Db.Open();
-            }
-            catch (Exception)
+            if (this._InfoConexao.TipoBD == Enu_BancoDeDados.BD_SQLServer)
             {
-                throw;
+                this._Db = new SqlConnection();
+                // Values are concatenated without escaping. A ';' inside a password or server
+                // name would split into extra connection-string keys.
+                this._Db.ConnectionString =
+                    "MultipleActiveResultSets=True;" +
+                    "Persist Security Info=False;" +
+                    "Integrated Security=False;" +
+                    "Data Source=" + this._InfoConexao.Servidor + ";" +
+                    "Initial Catalog=" + this._InfoConexao.BD + ";" +
+                    "User ID=" + this._InfoConexao.Usuario + ";" +
+                    "Password=" + this._InfoConexao.Senha;
             }
+            else
+            {
+                this._Db = new MySqlConnection();
+                this._Db.ConnectionString =
+                    "Database=" + this._InfoConexao.BD + ";" +
+                    "Server=" + this._InfoConexao.Servidor + ";" +
+                    "User ID=" + this._InfoConexao.Usuario + ";" +
+                    "Port=" + this._InfoConexao.Port + ";" +
+                    "Pwd=" + this._InfoConexao.Senha + ";" +
+                    "Pooling=false;";
+            }
+
+            this._Db.Open();
         }
 
         #endregion
